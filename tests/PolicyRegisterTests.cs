@@ -58,7 +58,6 @@ namespace PolicyRegister.Tests
                 RedirectStandardOutput = true,
             };
             startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
-            startInfo.EnvironmentVariables["MONO_REGISTRY_PATH"] = RegistryDirectory;
             using (var process = Process.Start(startInfo))
             {
                 var output = process.StandardOutput.ReadToEnd();
