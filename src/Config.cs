@@ -42,7 +42,7 @@ namespace PolicyRegister
                     {
                         // JSONをリストオブジェクトに変換
                         PopupAllowList = JsonConvert.DeserializeObject<List<PopupBlockExclusionList>>(jsonText);
-                        ret = true;
+                        ret = PopupAllowList != null;
                     }
                     catch (Exception e)
                     {

@@ -26,32 +26,32 @@ namespace PolicyRegister
                 {
                     // ログオン利用者用ポリシーフォルダ
                     case ("-normal"):
-                        // The ++i consumes the flag's value, so a missing value throws
-                        // IndexOutOfRangeException. Any value other than "1" leaves the flag
-                        // false, and continue moves on to the next argument.
-                        if (args[++i] != "1") continue;
+                        // The ++i consumes the flag's value; a missing value reads as null. Any
+                        // value other than "1" leaves the flag false, and continue moves on to
+                        // the next argument.
+                        if (args.ElementAtOrDefault(++i) != "1") continue;
                         root.Normal = true;
                         break;
                     // 預かり中オーナー払出し用ポリシーフォルダ
                     case ("-ngw"):
-                        if (args[++i] != "1") continue;
+                        if (args.ElementAtOrDefault(++i) != "1") continue;
                         root.NGW = true;
                         break;
                     // 預かり中解除時用ポリシーフォルダ
                     case ("-fgw"):
-                        if (args[++i] != "1") continue;
+                        if (args.ElementAtOrDefault(++i) != "1") continue;
                         root.FGW = true;
                         break;
                     // 適用中用ポリシーフォルダ
                     case ("-hgw"):
-                        if (args[++i] != "1") continue;
+                        if (args.ElementAtOrDefault(++i) != "1") continue;
                         root.HGW = true;
                         break;
                     // ユーザSID
                     case ("-sid"):
                         // The SID becomes the first segment of every path under HKEY_USERS, so it
                         // must name a loaded user hive.
-                        sid = args[++i];
+                        sid = args.ElementAtOrDefault(++i) ?? "";
                         break;
                 }
             }
@@ -189,8 +189,11 @@ namespace PolicyRegister
             Log.Info("New Windows\\Allowのレジストリを登録");
 
             // リストボックスを許可
-            registryCtl.CreateValue(Microsoft.Win32.Registry.Users, path,
-                "ListBox_Support_Allow", "1", Microsoft.Win32.RegistryValueKind.DWord);
+            if (!registryCtl.CreateValue(Microsoft.Win32.Registry.Users, path,
+                "ListBox_Support_Allow", "1", Microsoft.Win32.RegistryValueKind.DWord))
+            {
+                return false;
+            }
 
             foreach (var ele in popupAllowList)
             {
