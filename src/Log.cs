@@ -27,9 +27,9 @@ namespace PolicyRegister
         {
             // Frame 1 is the caller of Debug, so the log shows the calling class and method, not
             // Log itself.
-            var stackTrace = new StackFrame(1);
-            string className = stackTrace.GetMethod().DeclaringType.Name;
-            string functionName = stackTrace.GetMethod().Name + "()";
+            var stackFrame = new StackFrame(1);
+            string className = stackFrame.GetMethod().DeclaringType.Name;
+            string functionName = stackFrame.GetMethod().Name + "()";
             Write(1, "D", className + "." + functionName, message);
         }
 
@@ -39,9 +39,9 @@ namespace PolicyRegister
         /// <param name="message">出力するメッセージ</param>
         public static void Info(string message)
         {
-            var stackTrace = new StackFrame(1);
-            string className = stackTrace.GetMethod().DeclaringType.Name;
-            string functionName = stackTrace.GetMethod().Name + "()";
+            var stackFrame = new StackFrame(1);
+            string className = stackFrame.GetMethod().DeclaringType.Name;
+            string functionName = stackFrame.GetMethod().Name + "()";
             Write(2, "I", className + "." + functionName, message);
         }
 
@@ -51,9 +51,9 @@ namespace PolicyRegister
         /// <param name="message">出力するメッセージ</param>
         public static void Error(string message)
         {
-            var stackTrace = new StackFrame(1);
-            string className = stackTrace.GetMethod().DeclaringType.Name;
-            string functionName = stackTrace.GetMethod().Name + "()";
+            var stackFrame = new StackFrame(1);
+            string className = stackFrame.GetMethod().DeclaringType.Name;
+            string functionName = stackFrame.GetMethod().Name + "()";
             Write(3, "E", className + "." + functionName, message);
         }
 
@@ -82,9 +82,8 @@ namespace PolicyRegister
                 // 20240131_result.log.
                 string fileName = DateTime.Now.ToString("yyyyMMdd") + "_result.log";
                 string lineText = now + " " + type + " " + functionName + " " + text + "\r\n";
-                // Code page 65001 is UTF-8. On this framework that encoding adds a BOM when it
-                // creates the file.
-                File.AppendAllText(Log.LogDirectory + @"\" + fileName, lineText, System.Text.Encoding.GetEncoding(65001));
+                // On this framework UTF-8 adds a BOM when it creates the file.
+                File.AppendAllText(Log.LogDirectory + @"\" + fileName, lineText, System.Text.Encoding.UTF8);
             }
             catch (Exception)
             {
