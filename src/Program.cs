@@ -112,23 +112,22 @@ namespace PolicyRegister
             Log.Info("PopupsAllowedForUrlsのレジストリを登録");
 
             // 既存のURLリストを取得
-            var RegistryKeyValue = new List<Dictionary<string, string>>();
             // Returns an empty list when the key is absent or cannot be read, which makes
             // numbering start at 1.
-            RegistryKeyValue = registryCtl.GetKeyValues(Microsoft.Win32.Registry.Users, path);
+            var RegistryKeyValue = registryCtl.GetKeyValues(Microsoft.Win32.Registry.Users, path);
 
             // 既存のIDから採番する
             var id = 1;
             if (RegistryKeyValue.Count > 0)
             {
                 // 既存の登録IDより大きい番号を採番する
-                var maxId = RegistryKeyValue
+                var numericIds = RegistryKeyValue
                     .Select(d => { if (int.TryParse(d["Name"], out int v)) return v; return default(int?); })
                     .Where(v => v.HasValue)
                     .Select(v => v.Value);
                 // Only names that parse as integers count. With names "1", "3" and "x" the next id
                 // is 4; with no numeric names it is 1.
-                id = maxId.Any() ? maxId.Max() + 1 : 1;
+                id = numericIds.Any() ? numericIds.Max() + 1 : 1;
             }
 
             Log.Debug("PopupsAllowedForUrlsのIDを採番 --> [" + id + "]");
